@@ -31,7 +31,12 @@ for (string line; (line = System.Console.ReadLine()) != null;) {
                 case "wait": Time.deltaTime = F(w[++i]); break;
                 case "move": p.GetComponent<Rigidbody>().velocity = V(w, ref i); break;
                 case "look": p.m_lookDir = V(w, ref i); break;
-                case "jump": p.Jump(); lastJump = p.GetComponent<Rigidbody>().velocity.y; break;
+                case "jump": // no physics here: the player is back on the ground within the frame
+                    Vector3 before = p.GetVelocity();
+                    p.Jump();
+                    lastJump = p.GetVelocity().y;
+                    p.GetComponent<Rigidbody>().velocity = before;
+                    break;
                 case "attack": p.StartAttack(); break;
                 case "spawn": string name = w[++i]; Game.Spawn(name, V(w, ref i), i + 1 < w.Length && w[i + 1] == "tamed" && ++i > 0); break;
                 case "setkey": ZoneSystem.instance.SetGlobalKey(w[++i]); break;
@@ -79,6 +84,7 @@ void Show() {
     if (hand.childCount > 0) System.Console.WriteLine("  in hand: " + Tree(hand.GetChild(0)));
     GameCamera cam = Object.FindObjectsOfType<GameCamera>()[0];
     System.Console.WriteLine($"  camera: {cam.transform.position} looking {cam.transform.rotation}, fov {cam.GetComponent<Camera>().fieldOfView:0.0}, zoom {cam.m_minDistance:0.0#}-{cam.m_maxDistance:0.0#}");
+    System.Console.WriteLine("  playing: " + string.Join(", ", Object.FindObjectsOfType<AudioSource>().Where(a => a.isPlaying).Select(a => a.clip.name)));
     System.Console.WriteLine("  skills: " + string.Join(", ", p.m_skillLevels.Select(s => $"{Skills.GetName(s.Key)} {s.Value:0.##}")));
     foreach (Character c in Character.GetAllCharacters().Where(c => c != p))
         System.Console.WriteLine($"  {c.name}{(c.IsTamed() ? " (tamed)" : "")} at {c.transform.position}: health {c.GetHealth():0.##}, velocity {c.GetVelocity()}");
