@@ -38,7 +38,12 @@ for (string line; (line = System.Console.ReadLine()) != null;) {
                     p.GetComponent<Rigidbody>().velocity = before;
                     break;
                 case "attack": p.StartAttack(); break;
-                case "spawn": string name = w[++i]; Game.Spawn(name, V(w, ref i), i + 1 < w.Length && w[i + 1] == "tamed" && ++i > 0); break;
+                case "spawn":
+                    string name = w[++i];
+                    Vector3 at = V(w, ref i);
+                    bool tamed = i + 1 < w.Length && w[i + 1] == "tamed" && ++i > 0;
+                    Game.Spawn(name, at, tamed, i + 1 < w.Length && ObjectDB.instance.GetItemPrefab(w[i + 1]) ? w[++i] : null);
+                    break;
                 case "setkey": ZoneSystem.instance.SetGlobalKey(w[++i]); break;
                 case "raiseskill": p.m_skillLevels[Skills.Find(w[++i])] = F(w[++i]); break;
                 case "equip": Game.Give(p, w[++i]); break;
@@ -86,8 +91,11 @@ void Show() {
     System.Console.WriteLine($"  camera: {cam.transform.position} looking {cam.transform.rotation}, fov {cam.GetComponent<Camera>().fieldOfView:0.0}, zoom {cam.m_minDistance:0.0#}-{cam.m_maxDistance:0.0#}");
     System.Console.WriteLine("  playing: " + string.Join(", ", Object.FindObjectsOfType<AudioSource>().Where(a => a.isPlaying).Select(a => a.clip.name)));
     System.Console.WriteLine("  skills: " + string.Join(", ", p.m_skillLevels.Select(s => $"{Skills.GetName(s.Key)} {s.Value:0.##}")));
-    foreach (Character c in Character.GetAllCharacters().Where(c => c != p))
-        System.Console.WriteLine($"  {c.name}{(c.IsTamed() ? " (tamed)" : "")} at {c.transform.position}: health {c.GetHealth():0.##}, velocity {c.GetVelocity()}");
+    foreach (Character c in Character.GetAllCharacters().Where(c => c != p)) {
+        Transform held = c.GetComponentsInChildren<Transform>(true).First(t => t.name == "RightHand_Attach");
+        System.Console.WriteLine($"  {c.name}{(c.IsTamed() ? " (tamed)" : "")} at {c.transform.position}: health {c.GetHealth():0.##}, velocity {c.GetVelocity()}, scale {c.transform.localScale.x:0.00}"
+            + (held.childCount > 0 ? ", holding " + Tree(held.GetChild(0)) : ""));
+    }
     foreach (Destructible o in Object.FindObjectsOfType<Destructible>()) System.Console.WriteLine($"  {o.name}: health {o.m_health:0.##}");
 }
 

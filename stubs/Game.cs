@@ -289,11 +289,7 @@ public static class Game {
         GameObject body = new GameObject("Player");
         body.AddComponent<Rigidbody>();
         body.AddComponent<Collider>();
-        GameObject model = new GameObject("Visual");
-        model.transform.SetParent(body.transform, false);
-        model.AddComponent<SkinnedMeshRenderer>();
-        new GameObject("RightHand_Attach").transform.SetParent(model.transform, false);
-        new GameObject("LeftHand_Attach").transform.SetParent(model.transform, false);
+        Model(body);
         Player.m_localPlayer = body.AddComponent<Player>();
 
         GameObject camera = new GameObject("Main Camera");
@@ -314,9 +310,25 @@ public static class Game {
         return shared;
     }
 
+    /// <summary>A skinned model with both hands' attach points.</summary>
+    static void Model(GameObject body) {
+        GameObject model = new GameObject("Visual");
+        model.transform.SetParent(body.transform, false);
+        model.AddComponent<SkinnedMeshRenderer>();
+        new GameObject("RightHand_Attach").transform.SetParent(model.transform, false);
+        new GameObject("LeftHand_Attach").transform.SetParent(model.transform, false);
+    }
+
+    static ItemDrop.ItemData Item(string itemName) {
+        GameObject prefab = ObjectDB.instance.GetItemPrefab(itemName);
+        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        return item;
+    }
+
     /// <summary>Tree and Rock make a destructible, Piece a built piece, Raft an object so named;
-    /// any other name a creature.</summary>
-    public static GameObject Spawn(string name, Vector3 position, bool tamed) {
+    /// any other name a creature with a model, holding the item if one is named.</summary>
+    public static GameObject Spawn(string name, Vector3 position, bool tamed, string item = null) {
         GameObject go = new GameObject(name);
         go.transform.position = position;
         go.AddComponent<Collider>();
@@ -325,7 +337,10 @@ public static class Game {
             if (name == "Piece") go.AddComponent<Piece>();
         } else {
             go.AddComponent<Rigidbody>();
-            go.AddComponent<Character>().m_tamed = tamed;
+            Model(go);
+            Humanoid creature = go.AddComponent<Humanoid>();
+            creature.m_tamed = tamed;
+            if (item != null) creature.EquipItem(Item(item));
         }
         return go;
     }
@@ -333,9 +348,7 @@ public static class Game {
     /// <summary>Puts an item from ObjectDB into the player's inventory, a full stack, and equips it
     /// if it is a weapon.</summary>
     public static ItemDrop.ItemData Give(Player player, string itemName) {
-        GameObject prefab = ObjectDB.instance.GetItemPrefab(itemName);
-        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_dropPrefab = prefab;
+        ItemDrop.ItemData item = Item(itemName);
         item.m_stack = item.m_shared.m_maxStackSize;
         player.GetInventory().AddItem(item);
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Weapon) player.EquipItem(item);

@@ -43,6 +43,7 @@ public class DalmeDexTests : World {
 
     [Fact]
     public void SaberHumsRetractsAndIgnitesWithItsSoundsAndBlade() {
+        Transform otherHand = Game.Spawn("Greydwarf", new Vector3(1f, 0f, 0f), false, "SwordBronze").transform.Find("Visual").Find("RightHand_Attach");
         Game.Give(P, "SwordBronze");
         Frame();
         Engine.Output.Clear();
@@ -52,6 +53,7 @@ public class DalmeDexTests : World {
         Transform held = Hand.GetChild(0), pivot = held.Find("DalmeDexMesh").Find("BladePivot");
         Assert.False(held.GetComponent<Renderer>().enabled);
         Assert.Equal((3, 2), (held.Find("DalmeDexMesh").childCount, pivot.childCount));
+        Assert.Equal((true, 0), (otherHand.GetChild(0).GetComponent<Renderer>().enabled, otherHand.GetChild(0).childCount));
 
         Press(KeyCode.C);
         Frame(0.14f);

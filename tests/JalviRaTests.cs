@@ -108,6 +108,7 @@ public class JalviRaTests : World {
 
     [Fact]
     public void HeldRifleIsHiddenAndRebuiltFromNinePrimitivesOnce() {
+        Transform otherHand = Game.Spawn("Greydwarf", new Vector3(1f, 0f, 0f), false, "SwordBronze").transform.Find("Visual").Find("RightHand_Attach");
         Game.Give(P, "LanrovanFlintlockRifle");
         Frame();
         Frame();
@@ -116,5 +117,6 @@ public class JalviRaTests : World {
         Assert.Equal(1, Enumerable.Range(0, held.childCount).Count(i => held.GetChild(i).name == "LanrovanRifleMesh"));
         Transform mesh = held.Find("LanrovanRifleMesh");
         Assert.Equal(new[] { "Stock", "Forend", "Receiver", "Barrel", "Muzzle", "Mag10", "Scope", "Bell", "Lens" }, Enumerable.Range(0, mesh.childCount).Select(i => mesh.GetChild(i).name));
+        Assert.Equal((true, 0), (otherHand.GetChild(0).GetComponent<Renderer>().enabled, otherHand.GetChild(0).childCount));
     }
 }

@@ -117,11 +117,15 @@ public class LanrovanPassivesTests : World {
 
     [Fact]
     public void ModelGrowsWhileAwakenedAndHandsTurn() {
+        Character near = Spawn(1f, 0f);
         ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
         Plugin.AwakeningActive = true;
         Plugin.AwakeningTimer = 30f;
         for (int i = 0; i < 50; i++) Frame(0.1f);
         Assert.Equal(3.15f, P.transform.localScale.x, 2);
+        near.transform.position = new Vector3(5f, 0f, 0f);
+        Frame();
+        Assert.Equal(1f, near.transform.localScale.x);
         Plugin.AwakeningActive = false;
         for (int i = 0; i < 50; i++) Frame(0.1f);
         Assert.Equal(1f, P.transform.localScale.x, 2);

@@ -113,6 +113,7 @@ namespace LanrovanPassives {
             float radius = 5.0f + (bosses * 0.75f); 
 
             Collider[] cols = Physics.OverlapSphere(center, radius);
+            HashSet<IDestructible> struck = new HashSet<IDestructible>();
             foreach (var col in cols) {
                 if (col == null) continue;
                 // The root object is compared, so any collider on the player's hierarchy is
@@ -138,7 +139,7 @@ namespace LanrovanPassives {
                 hit.SetAttacker(p);
 
                 IDestructible destructible = col.GetComponentInParent<IDestructible>();
-                if (destructible != null) {
+                if (destructible != null && struck.Add(destructible)) {
                     Character c = destructible as Character;
                     // && binds tighter than ||, so this skips the player and any tamed creature.
                     if (c != null && c == p || c != null && c.IsTamed()) continue;
@@ -168,8 +169,8 @@ namespace LanrovanPassives {
                 if (smr == null) continue;
                 Transform root = smr.transform.root;
                 // Renderers on other roots are scaled only when that root sits within 1.5 m of the
-                // player.
-                if (root != p.transform && Vector3.Distance(root.position, p.transform.position) > 1.5f) continue;
+                // player, and a root that has moved away gets its own scale back.
+                if (root != p.transform && Vector3.Distance(root.position, p.transform.position) > 1.5f) { if (_baseScales.Remove(root, out Vector3 own)) root.localScale = own; continue; }
 
                 // For renderers under the player, their own parent is scaled rather than the
                 // player transform, unless they hang directly off the player.

@@ -118,10 +118,10 @@ namespace JalviRa
             ItemDrop.ItemData w = p.GetCurrentWeapon();
             // Switching weapon drops any pending reload and leaves the magazine count as it was.
             if (w == null || w.m_shared.m_skillType != FirearmsSkill) { IsScoped = false; IsReloading = false; return; }
-            // Every frame this scans all Transforms and rebuilds whatever hangs in a right-hand
-            // attach point within 2.2 units of the local player.
+            // Every frame this scans all Transforms and rebuilds whatever hangs in the local
+            // player's right-hand attach point within 2.2 units of the player.
             foreach (Transform t in FindObjectsOfType<Transform>())
-                if (t != null && t.name.Contains("RightHand_Attach") && t.childCount > 0 && Vector3.Distance(t.position, p.transform.position) < 2.2f)
+                if (t != null && t.name.Contains("RightHand_Attach") && t.childCount > 0 && t.root == p.transform && Vector3.Distance(t.position, p.transform.position) < 2.2f)
                     BuildUniqueRifle(t.GetChild(0));
             // R only reloads when no text field, map note or console has focus and the magazine is
             // not full.

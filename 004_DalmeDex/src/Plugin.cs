@@ -150,14 +150,15 @@ public class Plugin : BaseUnityPlugin
         }
         if (savage)
         {
-            // PlayOneShot layers on top of the looping hum without stopping it.
-            if (!inputFocused && !InventoryGui.IsVisible() && !Menu.IsVisible() && Input.GetKeyDown(KeyCode.C)) { BladeIgnited = !BladeIgnited; _humSource.PlayOneShot(BladeIgnited ? _igniteClip : _retractClip, .85f); player.Message(MessageHud.MessageType.TopLeft, BladeIgnited ? "Lightsaber: Ignited [C]" : "Lightsaber: Retracted [C]"); }
+            // PlayOneShot layers the ignite on top of the looping hum without stopping it. The
+            // retract plays on a source of its own, so stopping the hum below does not cut it short.
+            if (!inputFocused && !InventoryGui.IsVisible() && !Menu.IsVisible() && Input.GetKeyDown(KeyCode.C)) { BladeIgnited = !BladeIgnited; if (BladeIgnited) _humSource.PlayOneShot(_igniteClip, .85f); else AudioSource.PlayClipAtPoint(_retractClip, player.transform.position, .85f); player.Message(MessageHud.MessageType.TopLeft, BladeIgnited ? "Lightsaber: Ignited [C]" : "Lightsaber: Retracted [C]"); }
             if (BladeIgnited && !_humSource.isPlaying) _humSource.Play(); else if (!BladeIgnited && _humSource.isPlaying) _humSource.Stop();
             // At 6 units per second a full ignite or retract takes about 0.17 s.
             BladeLength = Mathf.MoveTowards(BladeLength, BladeIgnited ? 1f : 0f, Time.deltaTime * 6f);
-            // Child 0 of a right-hand attach point within 2.2 m is taken as the held item. The
-            // 0.01 floor keeps the scale from reaching zero.
-            foreach (Transform t in Object.FindObjectsOfType<Transform>()) if (t != null && t.name.Contains("RightHand_Attach") && t.childCount > 0 && Vector3.Distance(t.position, player.transform.position) < 2.2f) { var blade = BuildSaber(t.GetChild(0)); if (blade != null) { blade.gameObject.SetActive(BladeLength > .02f); blade.localScale = new Vector3(1f, Mathf.Max(.01f, BladeLength), 1f); } }
+            // Child 0 of the local player's right-hand attach point within 2.2 m is taken as the
+            // held item. The 0.01 floor keeps the scale from reaching zero.
+            foreach (Transform t in Object.FindObjectsOfType<Transform>()) if (t != null && t.name.Contains("RightHand_Attach") && t.childCount > 0 && t.root == player.transform && Vector3.Distance(t.position, player.transform.position) < 2.2f) { var blade = BuildSaber(t.GetChild(0)); if (blade != null) { blade.gameObject.SetActive(BladeLength > .02f); blade.localScale = new Vector3(1f, Mathf.Max(.01f, BladeLength), 1f); } }
         }
         else if (_humSource.isPlaying) _humSource.Stop();
     }
