@@ -83,8 +83,7 @@ void Show() {
             .Select(f => (f.Name.Substring(2), (float)f.GetValue(d))).Where(x => x.Item2 != 0f).Select(x => $"{x.Item1} {x.Item2:0.##}")));
     }
     System.Console.WriteLine("  inventory: " + string.Join(", ", p.GetInventory().GetAllItems().Select(i => $"{i.m_shared.m_name} x{i.m_stack}")));
-    Transform hand = p.GetComponentsInChildren<Transform>(true).First(t => t.name == "RightHand_Attach");
-    Transform left = p.GetComponentsInChildren<Transform>(true).First(t => t.name == "LeftHand_Attach");
+    Transform hand = Attach(p, "RightHand_Attach"), left = Attach(p, "LeftHand_Attach");
     System.Console.WriteLine($"  model scale {p.transform.localScale.x:0.00}, hands: right {hand.localRotation} left {left.localRotation}");
     if (hand.childCount > 0) System.Console.WriteLine("  in hand: " + Tree(hand.GetChild(0)));
     GameCamera cam = Object.FindObjectsOfType<GameCamera>()[0];
@@ -92,12 +91,14 @@ void Show() {
     System.Console.WriteLine("  playing: " + string.Join(", ", Object.FindObjectsOfType<AudioSource>().Where(a => a.isPlaying).Select(a => a.clip.name)));
     System.Console.WriteLine("  skills: " + string.Join(", ", p.m_skillLevels.Select(s => $"{Skills.GetName(s.Key)} {s.Value:0.##}")));
     foreach (Character c in Character.GetAllCharacters().Where(c => c != p)) {
-        Transform held = c.GetComponentsInChildren<Transform>(true).First(t => t.name == "RightHand_Attach");
+        Transform held = Attach(c, "RightHand_Attach");
         System.Console.WriteLine($"  {c.name}{(c.IsTamed() ? " (tamed)" : "")} at {c.transform.position}: health {c.GetHealth():0.##}, velocity {c.GetVelocity()}, scale {c.transform.localScale.x:0.00}"
             + (held.childCount > 0 ? ", holding " + Tree(held.GetChild(0)) : ""));
     }
     foreach (Destructible o in Object.FindObjectsOfType<Destructible>()) System.Console.WriteLine($"  {o.name}: health {o.m_health:0.##}");
 }
+
+static Transform Attach(Component body, string name) => body.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
 
 // The held item and what is built under it: hidden renderers, inactive parts and scaled ones marked.
 static string Tree(Transform t) {

@@ -43,7 +43,7 @@ public class DalmeDexTests : World {
 
     [Fact]
     public void SaberHumsRetractsAndIgnitesWithItsSoundsAndBlade() {
-        Transform otherHand = Game.Spawn("Greydwarf", new Vector3(1f, 0f, 0f), false, "SwordBronze").transform.Find("Visual").Find("RightHand_Attach");
+        Transform otherHand = HandOf(Spawn(1f, 0f, item: "SwordBronze"));
         Game.Give(P, "SwordBronze");
         Frame();
         Engine.Output.Clear();

@@ -108,7 +108,7 @@ public class JalviRaTests : World {
 
     [Fact]
     public void HeldRifleIsHiddenAndRebuiltFromNinePrimitivesOnce() {
-        Transform otherHand = Game.Spawn("Greydwarf", new Vector3(1f, 0f, 0f), false, "SwordBronze").transform.Find("Visual").Find("RightHand_Attach");
+        Transform otherHand = HandOf(Spawn(1f, 0f, item: "SwordBronze"));
         Game.Give(P, "LanrovanFlintlockRifle");
         Frame();
         Frame();

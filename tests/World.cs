@@ -54,8 +54,9 @@ public abstract class World {
     }
 
     protected static void Press(KeyCode key) => Frame(0.02f, key);
-    protected static Character Spawn(float x, float z, bool tamed = false) => Game.Spawn("Boar", new Vector3(x, 0f, z), tamed).GetComponent<Character>();
-    protected static Transform Hand => P.GetComponentsInChildren<Transform>(true).First(t => t.name == "RightHand_Attach");
+    protected static Character Spawn(float x, float z, bool tamed = false, string item = null) => Game.Spawn("Boar", new Vector3(x, 0f, z), tamed, item).GetComponent<Character>();
+    protected static Transform Hand => HandOf(P);
+    protected static Transform HandOf(Component body) => body.GetComponentsInChildren<Transform>(true).First(t => t.name == "RightHand_Attach");
     protected static ItemDrop.ItemData Prefab(string name) => ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData;
     protected static string Needs(string item) => string.Join(", ", ObjectDB.instance.m_recipes.Single(r => r.m_item.name == item).m_resources.Select(r => $"{r.m_resItem} {r.m_amount} {r.m_recover}"));
     protected static float[] Round(params float[] values) => values.Select(v => System.MathF.Round(v, 2)).ToArray();
