@@ -7,7 +7,7 @@ using Jotunn.Utils;
 using UnityEngine;
 
 namespace DalmeDex;
-[BepInPlugin("com.cysatro.dalmedex", "Caltevia Purple Lightsaber & Power Kick", "1.0.0"), BepInDependency("com.jotunn.jotunn"), NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
+[BepInPlugin("com.cysatro.dalmedex", "Caltevia Purple Lightsaber & Power Kick", "1.0.0"), BepInDependency(Jotunn.Main.ModGuid), NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
 public class Plugin : BaseUnityPlugin
 {
     public static Skills.SkillType SaberSkill;
@@ -141,14 +141,14 @@ public class Plugin : BaseUnityPlugin
         }
 
         ItemDrop.ItemData weapon = player.GetCurrentWeapon();
-        bool savage = weapon != null && weapon.m_shared.m_skillType == SaberSkill;
+        bool holdingSaber = weapon != null && weapon.m_shared.m_skillType == SaberSkill;
         // The hum source is created once and is 2D (spatialBlend 0).
         if (_humSource == null)
         {
             _humSource = player.gameObject.AddComponent<AudioSource>();
             _humSource.clip = _humClip; _humSource.loop = true; _humSource.volume = .28f; _humSource.spatialBlend = 0f;
         }
-        if (savage)
+        if (holdingSaber)
         {
             // PlayOneShot layers the ignite on top of the looping hum without stopping it. The
             // retract plays on a source of its own, so stopping the hum below does not cut it short.
