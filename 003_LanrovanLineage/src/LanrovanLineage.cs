@@ -65,7 +65,7 @@ namespace LanrovanLineage
             // The choice is open when nothing has been picked yet or when the world has moved past
             // the era it was locked in. For example, a line locked at era 2 reopens once era 3 is
             // detected.
-            bool tierLocked = LockedEra < CurrentEra || ActiveLine == Bloodline.None;
+            bool choiceOpen = LockedEra < CurrentEra || ActiveLine == Bloodline.None;
 
             if (!inInput && !InventoryGui.IsVisible() && !Menu.IsVisible() && Input.GetKeyDown(KeyCode.K)) {
                 WheelOpen = !WheelOpen;
@@ -83,7 +83,7 @@ namespace LanrovanLineage
                 else HoveredLine = Bloodline.None;
 
                 if (Input.GetMouseButtonDown(0) && HoveredLine != Bloodline.None) {
-                    if (tierLocked) {
+                    if (choiceOpen) {
                         ActiveLine = HoveredLine; LockedEra = CurrentEra;
                         PlayerPrefs.SetInt($"LanrovanLine_{p.GetPlayerName()}", (int)ActiveLine);
                         PlayerPrefs.SetInt($"LanrovanEra_{p.GetPlayerName()}", LockedEra); PlayerPrefs.Save();
@@ -143,9 +143,9 @@ namespace LanrovanLineage
             if (WheelOpen)
             {
                 float cx = Screen.width * 0.5f, cy = Screen.height * 0.5f;
-                // This must stay the same as tierLocked in Update, or the label and the click
+                // This must stay the same as choiceOpen in Update, or the label and the click
                 // behaviour will disagree.
-                bool locked = LockedEra < CurrentEra || ActiveLine == Bloodline.None;
+                bool choiceOpen = LockedEra < CurrentEra || ActiveLine == Bloodline.None;
                 DrawWedge(cx, cy - 125f, Bloodline.Flame, "CRIMSON FLAME\n+Fire Melee | Cold Immune\n[V] Inferno Cone", new Color(0.78f, 0.18f, 0.1f, 0.92f), st);
                 DrawWedge(cx + 190f, cy, Bloodline.Storm, "STORMFANG\n+Speed | +Lightning Shot\n[V] Thunderbolt Chain", new Color(0.15f, 0.45f, 0.88f, 0.92f), st);
                 DrawWedge(cx, cy + 125f, Bloodline.Frost, "FROSTSCALE\n+Armor | Chill Attackers\n[V] Glacial Nova", new Color(0.45f, 0.78f, 0.92f, 0.92f), st);
@@ -154,12 +154,12 @@ namespace LanrovanLineage
                 GUI.color = new Color(0.08f, 0.08f, 0.1f, 0.95f);
                 GUI.DrawTexture(new Rect(cx - 120f, cy - 44f, 240f, 88f), _tex);
                 GUI.color = Color.white;
-                GUI.Label(new Rect(cx - 115f, cy - 40f, 230f, 80f), locked ? $"{EraName(CurrentEra)}\nClick Wedge to Lock\n([K] Close)" : $"ACTIVE: {ActiveLine}\nLocked for {EraName(LockedEra)}\n([K] Close)", st);
+                GUI.Label(new Rect(cx - 115f, cy - 40f, 230f, 80f), choiceOpen ? $"{EraName(CurrentEra)}\nClick Wedge to Lock\n([K] Close)" : $"ACTIVE: {ActiveLine}\nLocked for {EraName(LockedEra)}\n([K] Close)", st);
             }
             else
             {
                 GUI.color = new Color(1f, 0.92f, 0.65f, 0.95f);
-                string tag = (int)ActiveLine == 0 ? "Dragonborn Lineage: Press [K] to Choose" : (SpecialCooldown > 0f ? $"{ActiveLine} ({EraName(CurrentEra)}) | [V] {SpecialCooldown:0.0}s" : $"{ActiveLine} ({EraName(CurrentEra)}) | [V] Ready | [K] Wheel");
+                string tag = ActiveLine == Bloodline.None ? "Dragonborn Lineage: Press [K] to Choose" : (SpecialCooldown > 0f ? $"{ActiveLine} ({EraName(CurrentEra)}) | [V] {SpecialCooldown:0.0}s" : $"{ActiveLine} ({EraName(CurrentEra)}) | [V] Ready | [K] Wheel");
                 GUI.Label(new Rect(20f, Screen.height - 95f, 400f, 28f), tag, new GUIStyle(st) { alignment = TextAnchor.MiddleLeft });
             }
         }
