@@ -57,11 +57,11 @@ namespace JalviRa
             // bolts.
             cShot.ItemDrop.m_itemData.m_shared.m_ammoType = "$ammo_lanrovan_shot";
             cShot.ItemDrop.m_itemData.m_shared.m_damages.m_pierce = 6f;
-            cShot.ItemDrop.m_itemData.m_shared.m_icons = PrefabManager.Instance.GetPrefab("BoltBone").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons;
+            cShot.ItemDrop.m_itemData.m_shared.m_icons = PrefabManager.Instance.GetPrefab(shotBase).GetComponent<ItemDrop>().m_itemData.m_shared.m_icons;
             ItemManager.Instance.AddItem(cShot);
 
             string weaponName = "LanrovanFlintlockRifle", weaponBase = "CrossbowArbalest";
-            CustomItem cRifle = new CustomItem(weaponName, weaponBase, new ItemConfig { Name = "Dragonforged Marksman Rifle", Description = "10-round Dragonborn sniper rifle with scope.", CraftingStation = CraftingStations.Workbench, MinStationLevel = 1, Requirements = new[] { new RequirementConfig { Item = "Wood", Amount = MagCapacity, Recover = true }, new RequirementConfig { Item = "Flint", Amount = 8, Recover = true }, new RequirementConfig { Item = "LeatherScraps", Amount = 4, Recover = true } } });
+            CustomItem cRifle = new CustomItem(weaponName, weaponBase, new ItemConfig { Name = "Dragonforged Marksman Rifle", Description = "10-round Dragonborn sniper rifle with scope.", CraftingStation = CraftingStations.Workbench, MinStationLevel = 1, Requirements = new[] { new RequirementConfig { Item = "Wood", Amount = 10, Recover = true }, new RequirementConfig { Item = "Flint", Amount = 8, Recover = true }, new RequirementConfig { Item = "LeatherScraps", Amount = 4, Recover = true } } });
             var cs = cRifle.ItemDrop.m_itemData.m_shared;
             cs.m_skillType = FirearmsSkill; cs.m_ammoType = "$ammo_lanrovan_shot"; cs.m_maxQuality = 6;
             cs.m_damages.m_pierce = 16f; cs.m_damagesPerLevel.m_pierce = 10f; cs.m_damagesPerLevel.m_fire = 5f;
@@ -70,15 +70,15 @@ namespace JalviRa
             cs.m_attack.m_bowDraw = false; cs.m_attack.m_requiresReload = false;
             // Equal minimum and maximum velocity gives every shot the same speed.
             cs.m_attack.m_projectileVel = 115f; cs.m_attack.m_projectileVelMin = 115f;
-            cs.m_icons = PrefabManager.Instance.GetPrefab("CrossbowArbalest").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons;
+            cs.m_icons = PrefabManager.Instance.GetPrefab(weaponBase).GetComponent<ItemDrop>().m_itemData.m_shared.m_icons;
             ItemManager.Instance.AddItem(cRifle);
             PrefabManager.OnVanillaPrefabsAvailable -= RegisterItems;
         }
 
-        private static void Part(Transform p, string n, PrimitiveType t, Vector3 pos, Vector3 sc, Material mat, Vector3 rot)
+        private static void Part(Transform parent, string partName, PrimitiveType shape, Vector3 pos, Vector3 scale, Material mat, Vector3 rot)
         {
-            GameObject g = GameObject.CreatePrimitive(t); g.name = n; DestroyImmediate(g.GetComponent<Collider>()); g.transform.SetParent(p, false);
-            g.transform.localPosition = pos; g.transform.localScale = sc; g.transform.localEulerAngles = rot; g.GetComponent<Renderer>().sharedMaterial = mat;
+            GameObject g = GameObject.CreatePrimitive(shape); g.name = partName; DestroyImmediate(g.GetComponent<Collider>()); g.transform.SetParent(parent, false);
+            g.transform.localPosition = pos; g.transform.localScale = scale; g.transform.localEulerAngles = rot; g.GetComponent<Renderer>().sharedMaterial = mat;
         }
 
         private static void BuildUniqueRifle(Transform holder)
