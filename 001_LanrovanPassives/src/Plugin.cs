@@ -31,8 +31,8 @@ namespace LanrovanPassives {
                 // Files go to the folder above the BepInEx root and to the game root.
                 string bepInRoot = System.IO.Path.GetDirectoryName(Paths.BepInExRootPath);
                 string[] possibleRoots = new string[] { bepInRoot, Paths.GameRootPath };
-                foreach (string drive in possibleRoots) {
-                    string folder = System.IO.Path.Combine(drive, "EnhancedValheimVRM");
+                foreach (string root in possibleRoots) {
+                    string folder = System.IO.Path.Combine(root, "EnhancedValheimVRM");
                     System.IO.Directory.CreateDirectory(folder);
                     string[] pairs = new string[] { "Lanrovan.vrm", "settings_Lanrovan.txt", "dwagom.vrm", "settings_dwagom.txt" };
                     foreach (string target in pairs) {
